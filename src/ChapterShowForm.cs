@@ -270,7 +270,7 @@ namespace mkzhan.Forms
                     for (int i = 0; i < images.Count; i++)
                     {
                         bitmap = new Bitmap(images[i]);
-                        bitmap.Save(string.Format(filePath, time, currentChapterName, i + 1));
+                        bitmap.Save(string.Format(filePath, time, currentChapterName, i + 1), System.Drawing.Imaging.ImageFormat.Jpeg);
                     }
                     MessageBox.Show(string.Format("成功！在目录【{0}】下共保存【{1}】张图片", time, images.Count),
                         "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -316,9 +316,7 @@ namespace mkzhan.Forms
                     string time = DateTime.Now.ToString("yyyyMMddHHmmss");
                     filePath = "{0}/{1}.jpg";
                     System.IO.Directory.CreateDirectory(time);
-                    // The file name ends in .jpg, but Save with no format argument writes PNG
-                    // data.
-                    bitmap.Save(string.Format(filePath, time, currentChapterName));
+                    bitmap.Save(string.Format(filePath, time, currentChapterName), System.Drawing.Imaging.ImageFormat.Jpeg);
                     MessageBox.Show(string.Format("成功！在目录【{0}】下保存一张长图【{1}.jpg】", time, currentChapterName),
                         "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
