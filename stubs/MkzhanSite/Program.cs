@@ -23,18 +23,19 @@ namespace MkzhanSite
             {
                 HttpListenerContext context = listener.GetContext();
                 string path = context.Request.Url.AbsolutePath.Trim('/');
-                string chapterDir = Path.Combine(root, Path.ChangeExtension(path, null));
+                string chapter = Path.ChangeExtension(path, null), file = Path.Combine(root, path);
+                string chapterDir = Path.Combine(root, chapter);
                 byte[] body = null;
                 if (path.EndsWith(".html") && Directory.Exists(chapterDir))
                 {
                     string html = string.Concat(Directory.GetFiles(chapterDir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal)
-                        .Select(f => string.Format("<div class=\"rd-article__pic\"><img data-src=\"{0}{1}/{2}\"></div>\n", prefix, Path.ChangeExtension(path, null), f)));
+                        .Select(f => string.Format("<div class=\"rd-article__pic\"><img data-src=\"{0}{1}/{2}\"></div>\n", prefix, chapter, f)));
                     body = Encoding.UTF8.GetBytes("<html><body>\n" + html + "</body></html>");
                     context.Response.ContentType = "text/html; charset=utf-8";
                 }
-                else if (File.Exists(Path.Combine(root, path)))
+                else if (File.Exists(file))
                 {
-                    body = File.ReadAllBytes(Path.Combine(root, path));
+                    body = File.ReadAllBytes(file);
                     context.Response.ContentType = "image/jpeg";
                 }
                 else
