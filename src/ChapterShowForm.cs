@@ -39,9 +39,6 @@ namespace mkzhan.Forms
         {
             this.chapter = _chapter;
             this.PageType = _type;
-            // Both load paths touch controls from worker threads. With this check turned off,
-            // those calls are not caught.
-            CheckForIllegalCrossThreadCalls = false;
 
             if (_type.Equals(TypeEnum.TurnPage))
             {
@@ -62,38 +59,63 @@ namespace mkzhan.Forms
             this.Text = string.Format("{0}-[{1}/{2}]", chapter.Name, 0, images.Count);
             Thread th = new Thread(() =>
             {
-                result = mkzHelper.GetChapterInfos(chapter.HrefLink);
-                //设置预加载图片
-                foreach (var item in result.GetChapterInfos)
+                try
                 {
-                    images.Add(Resources.lazyload_img);
-                }
-                // The downloads run on a second thread, so the page count and placeholders can
-                // appear before any image arrives.
-                Thread t = new Thread(() =>
-                {
-                    for (int i = 0; i < result.GetChapterInfos.Count; i++)
+                    result = mkzHelper.GetChapterInfos(chapter.HrefLink);
+                    this.Invoke((MethodInvoker)delegate
                     {
-                        //加载真实图片
-                        images[i] = Image.FromStream(WebRequest.Create(result.GetChapterInfos[i].DataSrc).GetResponse().GetResponseStream());
-                        // If the page being viewed arrives while the reader is on it, it is shown
-                        // at once. Pages the reader turns to later are picked up from the list by
-                        // the turn methods.
-                        if (i.Equals(this.indexPage))
+                        //设置预加载图片
+                        foreach (var item in result.GetChapterInfos)
                         {
-                            //加载完当前看的图片之后直接显示
-                            this.picChapterShow.Image = images[indexPage];
+                            images.Add(Resources.lazyload_img);
                         }
-                    }
-                });
-                t.IsBackground = true;
-                t.Start();                
-                // Shows the first slot right after the placeholders are added. This is usually
-                // still the placeholder, because the download has only just started.
-                if (this.images.Count > 0)
+                    });
+                    // The downloads run on a second thread, so the page count and placeholders can
+                    // appear before any image arrives.
+                    Thread t = new Thread(() =>
+                    {
+                        try
+                        {
+                            for (int i = 0; i < result.GetChapterInfos.Count; i++)
+                            {
+                                //加载真实图片
+                                Image image = Image.FromStream(new System.IO.MemoryStream(new WebClient().DownloadData(result.GetChapterInfos[i].DataSrc)));
+                                this.Invoke((MethodInvoker)delegate
+                                {
+                                    images[i] = image;
+                                    // If the page being viewed arrives while the reader is on it, it is shown
+                                    // at once. Pages the reader turns to later are picked up from the list by
+                                    // the turn methods.
+                                    if (i.Equals(this.indexPage))
+                                    {
+                                        //加载完当前看的图片之后直接显示
+                                        this.picChapterShow.Image = images[indexPage];
+                                    }
+                                });
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            // A failed request, a bad image or a closed form ends the loop, and the
+                            // pages not loaded keep their placeholders.
+                        }
+                    });
+                    t.IsBackground = true;
+                    t.Start();
+                    this.Invoke((MethodInvoker)delegate
+                    {
+                        // Shows the first slot right after the placeholders are added. This is usually
+                        // still the placeholder, because the download has only just started.
+                        if (this.images.Count > 0)
+                        {
+                            this.picChapterShow.Image = images[indexPage];
+                            this.Text = string.Format("{0}-[{1}/{2}]", chapter.Name, indexPage + 1, this.images.Count);
+                        }
+                    });
+                }
+                catch (Exception)
                 {
-                    this.picChapterShow.Image = images[indexPage];
-                    this.Text = string.Format("{0}-[{1}/{2}]", chapter.Name, indexPage + 1, this.images.Count);
+                    // A failed chapter request or a closed form leaves the chapter empty.
                 }
             });
             th.IsBackground = true;
@@ -179,69 +201,92 @@ namespace mkzhan.Forms
             this.Text = string.Format("{0}-[共{1}页]", chapter.Name, this.images.Count);
             Thread th = new Thread(() =>
             {
-                result = mkzHelper.GetChapterInfos(chapter.HrefLink);
-                int flageY = 0;
-                //设置预加载图片
-                foreach (var item in result.GetChapterInfos)
+                try
                 {
-                    Image img = Resources.lazyload_img;
-                    images.Add(img);
-                    //加载图片
-                    int width = item.DataSrc.IndexOf('-');
-                    int height = item.DataSrc.LastIndexOf('x');
-                    int pr = item.DataSrc.LastIndexOf('.');
-                    int x1 = Convert.ToInt32(item.DataSrc.Substring(width + 1, height - width - 1));
-                    int y1 = Convert.ToInt32(item.DataSrc.Substring(height + 1, pr - height - 1));
-                    int x = 560;
-                    // Scales the page to a fixed 560-pixel width and keeps its aspect ratio from
-                    // the parsed size. For example, 800x1200 gives 560 * 1200 / 800 = 840. The
-                    // multiplication runs before the division, so the integer result is not
-                    // truncated early.
-                    int y = Convert.ToInt32(x * y1 / x1);
-                    PictureBox pic = new PictureBox();
-                    pic.Image = img;
-                    // Pages are stacked top to bottom at the running height flageY, so each one
-                    // starts where the one above it ends.
-                    pic.Location = new Point(0, flageY);
-                    pic.Size = new Size(x, y);
-                    pic.SizeMode = PictureBoxSizeMode.Zoom;
-                    flageY += y;
-                    // The placeholder boxes are built on the worker thread but added to the panel
-                    // on the UI thread through Invoke.
-                    if (this.InvokeRequired)
+                    result = mkzHelper.GetChapterInfos(chapter.HrefLink);
+                    int flageY = 0;
+                    //设置预加载图片
+                    foreach (var item in result.GetChapterInfos)
                     {
-                        this.Invoke((MethodInvoker)delegate
+                        Image img = Resources.lazyload_img;
+                        //加载图片
+                        int width = item.DataSrc.IndexOf('-');
+                        int height = item.DataSrc.LastIndexOf('x');
+                        int pr = item.DataSrc.LastIndexOf('.');
+                        int x1 = Convert.ToInt32(item.DataSrc.Substring(width + 1, height - width - 1));
+                        int y1 = Convert.ToInt32(item.DataSrc.Substring(height + 1, pr - height - 1));
+                        int x = 560;
+                        // Scales the page to a fixed 560-pixel width and keeps its aspect ratio from
+                        // the parsed size. For example, 800x1200 gives 560 * 1200 / 800 = 840. The
+                        // multiplication runs before the division, so the integer result is not
+                        // truncated early.
+                        int y = Convert.ToInt32(x * y1 / x1);
+                        PictureBox pic = new PictureBox();
+                        pic.Image = img;
+                        // Pages are stacked top to bottom at the running height flageY, so each one
+                        // starts where the one above it ends.
+                        pic.Location = new Point(0, flageY);
+                        pic.Size = new Size(x, y);
+                        pic.SizeMode = PictureBoxSizeMode.Zoom;
+                        flageY += y;
+                        // The placeholder boxes are built on the worker thread but added to the panel
+                        // on the UI thread through Invoke, moved by the panel's scroll position.
+                        if (this.InvokeRequired)
                         {
+                            this.Invoke((MethodInvoker)delegate
+                            {
+                                images.Add(img);
+                                pic.Top += pnlChapterShow.AutoScrollPosition.Y;
+                                pnlChapterShow.Controls.Add(pic);
+                            });
+                        }
+                        else
+                        {
+                            images.Add(img);
+                            pic.Top += pnlChapterShow.AutoScrollPosition.Y;
                             pnlChapterShow.Controls.Add(pic);
-                        });
-                    }
-                    else
-                    {
-                        pnlChapterShow.Controls.Add(pic);
-                    }
-                }
-                this.Text = string.Format("{0}-[共{1}页]", chapter.Name, this.images.Count);
-                Thread t = new Thread(() =>
-                {
-                    // The download loop assumes that panel control i is the box for page i. This
-                    // holds only while nothing else is added to the panel.
-                    Control.ControlCollection Controls = this.pnlChapterShow.Controls;
-                    //加载真实图片
-                    for (int i = 0; i < result.GetChapterInfos.Count; i++)
-                    {
-                        // Pages download one after another, in order. A failed request or a bad
-                        // image stream throws here and stops the loop, so the rest of the pages
-                        // keep their placeholders.
-                        images[i] = Image.FromStream(WebRequest.Create(result.GetChapterInfos[i].DataSrc).GetResponse().GetResponseStream());
-                        if (Controls[i] is PictureBox)
-                        {
-                            PictureBox pictureBox = Controls[i] as PictureBox;
-                            pictureBox.Image = images[i];
                         }
                     }
-                });
-                t.IsBackground = true;
-                t.Start();
+                    this.Invoke((MethodInvoker)delegate
+                    {
+                        this.Text = string.Format("{0}-[共{1}页]", chapter.Name, this.images.Count);
+                    });
+                    Thread t = new Thread(() =>
+                    {
+                        // The download loop assumes that panel control i is the box for page i. This
+                        // holds only while nothing else is added to the panel.
+                        Control.ControlCollection Controls = this.pnlChapterShow.Controls;
+                        //加载真实图片
+                        try
+                        {
+                            for (int i = 0; i < result.GetChapterInfos.Count; i++)
+                            {
+                                // Pages download one after another, in order.
+                                Image image = Image.FromStream(new System.IO.MemoryStream(new WebClient().DownloadData(result.GetChapterInfos[i].DataSrc)));
+                                this.Invoke((MethodInvoker)delegate
+                                {
+                                    images[i] = image;
+                                    if (Controls[i] is PictureBox)
+                                    {
+                                        PictureBox pictureBox = Controls[i] as PictureBox;
+                                        pictureBox.Image = images[i];
+                                    }
+                                });
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            // A failed request, a bad image or a closed form stops the loop, so the rest
+                            // of the pages keep their placeholders.
+                        }
+                    });
+                    t.IsBackground = true;
+                    t.Start();
+                }
+                catch (Exception)
+                {
+                    // A failed chapter request or a closed form stops adding placeholders.
+                }
             });
             th.IsBackground = true;
             th.Start();
@@ -271,6 +316,7 @@ namespace mkzhan.Forms
                     {
                         bitmap = new Bitmap(images[i]);
                         bitmap.Save(string.Format(filePath, time, currentChapterName, i + 1), System.Drawing.Imaging.ImageFormat.Jpeg);
+                        bitmap.Dispose();
                     }
                     MessageBox.Show(string.Format("成功！在目录【{0}】下共保存【{1}】张图片", time, images.Count),
                         "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -282,8 +328,7 @@ namespace mkzhan.Forms
             }
             finally
             {
-                // Only the last bitmap is disposed here. Each earlier one is replaced on the next
-                // pass through the loop.
+                // Disposes the bitmap of a page whose save failed.
                 if (bitmap != null)
                 {
                     bitmap.Dispose();
@@ -451,6 +496,7 @@ namespace mkzhan.Forms
                 graphics.DrawImage(temp, (width - temp.Width) / 2, surplusH, temp.Width, temp.Height);
                 surplusH += temp.Height;
             }
+            graphics.Dispose();
             return bitmap;
         }
 

@@ -17,9 +17,12 @@ namespace mkzhan.Tests
     /// </summary>
     public class ChapterShowFormTests
     {
-        static ChapterShowForm Show(string name, ChapterShowForm.TypeEnum type)
+        bool titleSetOffUiThread;
+
+        ChapterShowForm Show(string name, ChapterShowForm.TypeEnum type, string hrefLink = "/211879/1001.html")
         {
-            ChapterShowForm form = new ChapterShowForm(new ComicInfoModel.Chapter { Name = name, HrefLink = "/211879/1001.html" }, type);
+            ChapterShowForm form = new ChapterShowForm(new ComicInfoModel.Chapter { Name = name, HrefLink = hrefLink }, type);
+            form.TextChanged += (s, e) => titleSetOffUiThread |= form.InvokeRequired;
             form.Show();
             return form;
         }
@@ -79,7 +82,13 @@ namespace mkzhan.Tests
             }
         }
 
-        static string[] SaveInTempFolder(string name, int item)
+        static void Wait(int milliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            Until(() => watch.ElapsedMilliseconds > milliseconds);
+        }
+
+        string[] SaveInTempFolder(string name, int item)
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(dir);
@@ -113,6 +122,7 @@ namespace mkzhan.Tests
                 Key(form, Keys.Left);
                 Assert.Equal("第1话-[1/3]", form.Text);
                 Assert.Equal(new Size(800, 1100), pic.Image.Size);
+                Assert.False(titleSetOffUiThread);
             }
         }
 
@@ -143,7 +153,36 @@ namespace mkzhan.Tests
                 Assert.Equal(new[] { 770, 840, 910 }, pics.Select(p => p.Height));
                 Assert.Equal(new[] { 0, 770, 1610 }, pics.Select(p => p.Top));
                 Assert.Equal(new[] { 1100, 1200, 1300 }, pics.Select(p => p.Image.Height));
+                Assert.False(titleSetOffUiThread);
             }
+        }
+
+        /// <summary>
+        /// A page that is no image stops the downloads on the worker thread, and a missing
+        /// chapter stops the load; the program goes on.
+        /// </summary>
+        [Fact]
+        public void FailedDownloadsKeepPlaceholders()
+        {
+            using (ChapterShowForm form = Show("第2话", ChapterShowForm.TypeEnum.RollPage, "/211879/1002.html"))
+            using (ChapterShowForm missing = Show("第9话", ChapterShowForm.TypeEnum.TurnPage, "/211879/9999.html"))
+            {
+                Until(() => form.Text == "第2话-[共1页]");
+                Wait(1000);
+                Assert.Equal(new Size(100, 100), form.Controls.OfType<Panel>().Single().Controls.Cast<PictureBox>().Single().Image.Size);
+                Assert.Equal("第9话-[0/0]", missing.Text);
+            }
+        }
+
+        /// <summary>
+        /// A form closed before its pages arrive ends its worker threads, not the test process.
+        /// </summary>
+        [Fact]
+        public void ClosingWhileLoadingKeepsTheProgramRunning()
+        {
+            Show("第1话", ChapterShowForm.TypeEnum.RollPage).Dispose();
+            Show("第1话", ChapterShowForm.TypeEnum.TurnPage).Dispose();
+            Wait(1000);
         }
 
         [Fact]
