@@ -210,17 +210,17 @@ namespace mkzhan.Forms
                     {
                         Image img = Resources.lazyload_img;
                         //加载图片
-                        int width = item.DataSrc.IndexOf('-');
-                        int height = item.DataSrc.LastIndexOf('x');
-                        int pr = item.DataSrc.LastIndexOf('.');
-                        int x1 = Convert.ToInt32(item.DataSrc.Substring(width + 1, height - width - 1));
-                        int y1 = Convert.ToInt32(item.DataSrc.Substring(height + 1, pr - height - 1));
+                        int dashIndex = item.DataSrc.IndexOf('-');
+                        int xIndex = item.DataSrc.LastIndexOf('x');
+                        int dotIndex = item.DataSrc.LastIndexOf('.');
+                        int x1 = Convert.ToInt32(item.DataSrc.Substring(dashIndex + 1, xIndex - dashIndex - 1));
+                        int y1 = Convert.ToInt32(item.DataSrc.Substring(xIndex + 1, dotIndex - xIndex - 1));
                         int x = 560;
                         // Scales the page to a fixed 560-pixel width and keeps its aspect ratio from
                         // the parsed size. For example, 800x1200 gives 560 * 1200 / 800 = 840. The
                         // multiplication runs before the division, so the integer result is not
                         // truncated early.
-                        int y = Convert.ToInt32(x * y1 / x1);
+                        int y = x * y1 / x1;
                         PictureBox pic = new PictureBox();
                         pic.Image = img;
                         // Pages are stacked top to bottom at the running height flageY, so each one
