@@ -204,7 +204,7 @@ namespace mkzhan.Forms
                 try
                 {
                     result = mkzHelper.GetChapterInfos(chapter.HrefLink);
-                    int flageY = 0;
+                    int offsetY = 0;
                     //设置预加载图片
                     foreach (var item in result.GetChapterInfos)
                     {
@@ -223,12 +223,12 @@ namespace mkzhan.Forms
                         int y = x * y1 / x1;
                         PictureBox pic = new PictureBox();
                         pic.Image = img;
-                        // Pages are stacked top to bottom at the running height flageY, so each one
+                        // Pages are stacked top to bottom at the running height offsetY, so each one
                         // starts where the one above it ends.
-                        pic.Location = new Point(0, flageY);
+                        pic.Location = new Point(0, offsetY);
                         pic.Size = new Size(x, y);
                         pic.SizeMode = PictureBoxSizeMode.Zoom;
-                        flageY += y;
+                        offsetY += y;
                         // The placeholder boxes are built on the worker thread but added to the panel
                         // on the UI thread through Invoke, moved by the panel's scroll position.
                         if (this.InvokeRequired)
