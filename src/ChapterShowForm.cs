@@ -255,7 +255,6 @@ namespace mkzhan.Forms
                     {
                         // The download loop assumes that panel control i is the box for page i. This
                         // holds only while nothing else is added to the panel.
-                        Control.ControlCollection Controls = this.pnlChapterShow.Controls;
                         //加载真实图片
                         try
                         {
@@ -266,9 +265,9 @@ namespace mkzhan.Forms
                                 this.Invoke((MethodInvoker)delegate
                                 {
                                     images[i] = image;
-                                    if (Controls[i] is PictureBox)
+                                    if (pnlChapterShow.Controls[i] is PictureBox)
                                     {
-                                        PictureBox pictureBox = Controls[i] as PictureBox;
+                                        PictureBox pictureBox = pnlChapterShow.Controls[i] as PictureBox;
                                         pictureBox.Image = images[i];
                                     }
                                 });
