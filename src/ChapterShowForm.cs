@@ -299,31 +299,28 @@ namespace mkzhan.Forms
             Bitmap bitmap = null;
             try
             {
-                try
+                // Each save goes into a new folder named after the current time to the second.
+                // Two saves in the same second share that folder.
+                string time = DateTime.Now.ToString("yyyyMMddHHmmss");
+                string filePath = "{0}/{1}-{2}.jpg";
+                // Characters that are not allowed in Windows file names are replaced with
+                // spaces, so the chapter name can be used in the file path.
+                string currentChapterName = chapter.Name.Replace(':',' ').Replace('*', ' ').Replace('?', ' ').Replace('<', ' ').Replace('>', ' ').Replace('"', ' ').Replace('|', ' ').Replace('/', ' ').Replace('\\', ' ');
+                System.IO.Directory.CreateDirectory(time);
+                // Pages that are still downloading are saved as the placeholder image. The
+                // file name includes the page number counted from 1.
+                for (int i = 0; i < images.Count; i++)
                 {
-                    // Each save goes into a new folder named after the current time to the second.
-                    // Two saves in the same second share that folder.
-                    string time = DateTime.Now.ToString("yyyyMMddHHmmss");
-                    string filePath = "{0}/{1}-{2}.jpg";
-                    // Characters that are not allowed in Windows file names are replaced with
-                    // spaces, so the chapter name can be used in the file path.
-                    string currentChapterName = chapter.Name.Replace(':',' ').Replace('*', ' ').Replace('?', ' ').Replace('<', ' ').Replace('>', ' ').Replace('"', ' ').Replace('|', ' ').Replace('/', ' ').Replace('\\', ' ');
-                    System.IO.Directory.CreateDirectory(time);
-                    // Pages that are still downloading are saved as the placeholder image. The
-                    // file name includes the page number counted from 1.
-                    for (int i = 0; i < images.Count; i++)
-                    {
-                        bitmap = new Bitmap(images[i]);
-                        bitmap.Save(string.Format(filePath, time, currentChapterName, i + 1), System.Drawing.Imaging.ImageFormat.Jpeg);
-                        bitmap.Dispose();
-                    }
-                    MessageBox.Show(string.Format("成功！在目录【{0}】下共保存【{1}】张图片", time, images.Count),
-                        "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    bitmap = new Bitmap(images[i]);
+                    bitmap.Save(string.Format(filePath, time, currentChapterName, i + 1), System.Drawing.Imaging.ImageFormat.Jpeg);
+                    bitmap.Dispose();
                 }
-                catch (Exception ex)
-                {
-                    MessageBox.Show("出现未知错误！保存失败...", "警告", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                }
+                MessageBox.Show(string.Format("成功！在目录【{0}】下共保存【{1}】张图片", time, images.Count),
+                    "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            }
+            catch (Exception)
+            {
+                MessageBox.Show("出现未知错误！保存失败...", "警告", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally
             {
@@ -343,33 +340,28 @@ namespace mkzhan.Forms
             Bitmap bitmap = null;
             try
             {
-                try
-                {
-                    List<Image> imageList = this.images;
-                    string filePath = "{0}/{1}.jpg";
-                    string currentChapterName = chapter.Name.Replace(':', ' ').Replace('*', ' ').Replace('?', ' ').Replace('<', ' ').Replace('>', ' ').Replace('"', ' ').Replace('|', ' ').Replace('/', ' ').Replace('\\', ' ');
+                string filePath = "{0}/{1}.jpg";
+                string currentChapterName = chapter.Name.Replace(':', ' ').Replace('*', ' ').Replace('?', ' ').Replace('<', ' ').Replace('>', ' ').Replace('"', ' ').Replace('|', ' ').Replace('/', ' ').Replace('\\', ' ');
 
-                    //计算最宽的width值
-                    int maxWidth = 0, maxHeight = 0;
-                    foreach (Image item in imageList)
-                    {
-                        maxWidth = item.Width > maxWidth ? item.Width : maxWidth;
-                        maxHeight += item.Height;
-                    }
-                    bitmap = GetBitmap(imageList, maxWidth, maxHeight);
-                    string time = DateTime.Now.ToString("yyyyMMddHHmmss");
-                    filePath = "{0}/{1}.jpg";
-                    System.IO.Directory.CreateDirectory(time);
-                    bitmap.Save(string.Format(filePath, time, currentChapterName), System.Drawing.Imaging.ImageFormat.Jpeg);
-                    MessageBox.Show(string.Format("成功！在目录【{0}】下保存一张长图【{1}.jpg】", time, currentChapterName),
-                        "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                }
-                catch (Exception ex)
+                //计算最宽的width值
+                int maxWidth = 0, maxHeight = 0;
+                foreach (Image item in images)
                 {
-                    // A very tall sum of heights can make the Bitmap constructor throw. That error
-                    // is reported here with a hint about the height limit.
-                    MessageBox.Show("出现未知错误！保存失败...\n可能原因：合成的图片高度超过界限...", "警告", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    maxWidth = item.Width > maxWidth ? item.Width : maxWidth;
+                    maxHeight += item.Height;
                 }
+                bitmap = GetBitmap(images, maxWidth, maxHeight);
+                string time = DateTime.Now.ToString("yyyyMMddHHmmss");
+                System.IO.Directory.CreateDirectory(time);
+                bitmap.Save(string.Format(filePath, time, currentChapterName), System.Drawing.Imaging.ImageFormat.Jpeg);
+                MessageBox.Show(string.Format("成功！在目录【{0}】下保存一张长图【{1}.jpg】", time, currentChapterName),
+                    "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            }
+            catch (Exception)
+            {
+                // A very tall sum of heights can make the Bitmap constructor throw. That error
+                // is reported here with a hint about the height limit.
+                MessageBox.Show("出现未知错误！保存失败...\n可能原因：合成的图片高度超过界限...", "警告", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally
             {
