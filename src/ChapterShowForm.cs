@@ -231,20 +231,19 @@ namespace mkzhan.Forms
                         offsetY += y;
                         // The placeholder boxes are built on the worker thread but added to the panel
                         // on the UI thread through Invoke, moved by the panel's scroll position.
-                        if (this.InvokeRequired)
-                        {
-                            this.Invoke((MethodInvoker)delegate
-                            {
-                                images.Add(img);
-                                pic.Top += pnlChapterShow.AutoScrollPosition.Y;
-                                pnlChapterShow.Controls.Add(pic);
-                            });
-                        }
-                        else
+                        MethodInvoker addPage = delegate
                         {
                             images.Add(img);
                             pic.Top += pnlChapterShow.AutoScrollPosition.Y;
                             pnlChapterShow.Controls.Add(pic);
+                        };
+                        if (this.InvokeRequired)
+                        {
+                            this.Invoke(addPage);
+                        }
+                        else
+                        {
+                            addPage();
                         }
                     }
                     this.Invoke((MethodInvoker)delegate
